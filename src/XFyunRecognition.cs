@@ -12,7 +12,7 @@ namespace XFyun.Recognizer
 {
     public class XFyunRecognition
     {
-        public static readonly string WEBAPI = "https://webapi.xfyun.cn/v1/service/v1/ocr/handwriting";
+        public static string WEBAPI = "https://webapi.xfyun.cn/v1/service/v1/ocr/handwriting";
         /// <summary>
         /// This field is static, so every instance shares and adds to the same key table.
         /// </summary>
@@ -164,7 +164,7 @@ namespace XFyun.Recognizer
                             {
                                 foreach (var word in line.word)
                                 {
-                                    result = word.content.ToString();
+                                    result += word.content.ToString();
                                 }
                             }
                         }
