@@ -106,10 +106,11 @@ namespace XFyun.Recognizer
                 webRequest.Headers["X-Checksum"] = xCheckSum;
 
                 webRequest.ContentLength = Encoding.UTF8.GetByteCount(param64);
-                var stream = webRequest.GetRequestStream();
-                var swriter = new StreamWriter(stream, Encoding.GetEncoding("gb2312"));
-                swriter.Write(param64);
-                swriter.Close();
+                using (var stream = webRequest.GetRequestStream())
+                using (var swriter = new StreamWriter(stream, Encoding.GetEncoding("gb2312")))
+                {
+                    swriter.Write(param64);
+                }
 
                 string resultStr = string.Empty;
                 using (var response = webRequest.GetResponse() as HttpWebResponse)
