@@ -80,14 +80,11 @@ namespace XFyun.Recognizer
                 var appConfig = GetAppId();
                 Stopwatch stopwatch = Stopwatch.StartNew();
 
-                Encoding encoding = Encoding.ASCII;
-                byte[] bytes = encoding.GetBytes(param);
-                string xParam = Convert.ToBase64String(bytes);
+                string xParam = Convert.ToBase64String(Encoding.ASCII.GetBytes(param));
 
                 // Whole seconds since the Unix epoch in UTC. It is sent as X-CurTime and is also
                 // part of the checksum, so both must use this same string.
                 string xTime = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
-                var md5 = new MD5CryptoServiceProvider();
                 // The checksum is the MD5 of the API key, then the timestamp, then the Base64
                 // parameter, joined in that order. The service checks this signature, so
                 // reordering the parts would change the hash.
@@ -124,8 +121,7 @@ namespace XFyun.Recognizer
                 stopwatch.Stop();
 
                 string data2 = "";
-                var flag = GetRecognitionResult(resultStr, ref data2);
-                if (!flag)
+                if (!GetRecognitionResult(resultStr, ref data2))
                 {
                     // A failed response moves the shared index to the next key, so later calls
                     // also start from that key.
