@@ -92,7 +92,7 @@ namespace XFyun.Recognizer
 
                 byte[] data = File.ReadAllBytes(image);
                 string image64 = Convert.ToBase64String(data);
-                var param64 = "image=" + image64;
+                var body = "image=" + image64;
 
                 var webRequest = (HttpWebRequest)WebRequest.Create(WEBAPI);
                 webRequest.Method = "POST";
@@ -102,11 +102,11 @@ namespace XFyun.Recognizer
                 webRequest.Headers["X-Param"] = xParam;
                 webRequest.Headers["X-Checksum"] = xCheckSum;
 
-                webRequest.ContentLength = Encoding.UTF8.GetByteCount(param64);
+                webRequest.ContentLength = Encoding.UTF8.GetByteCount(body);
                 using (var stream = webRequest.GetRequestStream())
                 using (var swriter = new StreamWriter(stream, Encoding.GetEncoding("gb2312")))
                 {
-                    swriter.Write(param64);
+                    swriter.Write(body);
                 }
 
                 string resultStr = string.Empty;
@@ -120,8 +120,8 @@ namespace XFyun.Recognizer
                 // parsing.
                 stopwatch.Stop();
 
-                string data2 = "";
-                if (!GetRecognitionResult(resultStr, ref data2))
+                string text = "";
+                if (!GetRecognitionResult(resultStr, ref text))
                 {
                     // A failed response moves the shared index to the next key, so later calls
                     // also start from that key.
@@ -134,7 +134,7 @@ namespace XFyun.Recognizer
                     return result;
                 }
 
-                result.Add(data2);
+                result.Add(text);
                 result.Add(stopwatch.ElapsedMilliseconds);
                 result.Add("v1");
             }
@@ -179,15 +179,15 @@ namespace XFyun.Recognizer
         public string Md5(string s)
         {
             MD5 md5 = new MD5CryptoServiceProvider();
-            byte[] byte1 = Encoding.UTF8.GetBytes(s);
-            byte1 = md5.ComputeHash(byte1);
+            byte[] bytes = Encoding.UTF8.GetBytes(s);
+            bytes = md5.ComputeHash(bytes);
             md5.Clear();
 
             string ret = "";
-            for (int i = 0; i < byte1.Length; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
                 // Each byte becomes two lowercase hex digits; for example, 0x0a gives "0a".
-                ret += Convert.ToString(byte1[i], 16).PadLeft(2, '0');
+                ret += Convert.ToString(bytes[i], 16).PadLeft(2, '0');
             }
 
             return ret.PadLeft(32, '0');
