@@ -123,8 +123,8 @@ namespace XFyun.Recognizer
                 string text = "";
                 if (!GetRecognitionResult(resultStr, ref text))
                 {
-                    // A failed response moves the shared index to the next key, so later calls
-                    // also start from that key.
+                    // A failed response moves this instance's index to the next key, so its later
+                    // calls also start from that key.
                     index++;
                     // The attempt count stops the retries once every configured key has been tried
                     // once. With three keys, attempts 0, 1 and 2 run, then an empty list is
